@@ -10,9 +10,9 @@ using Rhino.Commands;
 
 namespace Rhino.PlugIns
 {
-    public enum PlugInLoadTime { Disabled, AtStartup, WhenNeeded }
+    public enum PlugInLoadTime { AtStartup, WhenNeeded }
 
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum LoadReturnCode { Success, ErrorNoDialog }
 
     public abstract class PlugIn
     {
@@ -62,10 +62,9 @@ namespace Rhino.Commands
 {
     public enum Result { Success, Cancel, Nothing, Failure }
 
-    public enum RunMode { Interactive, Scripted }
+    public enum RunMode { Interactive }
 
-    [Flags]
-    public enum Style { None = 0, ScriptRunner = 1 }
+    public enum Style { ScriptRunner }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CommandStyleAttribute : Attribute
