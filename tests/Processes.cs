@@ -41,8 +41,11 @@ namespace ZalnoRo.Tests
             return output.Result + errors.Result;
         }
 
-        internal string Setting(string key)
-            => File.ReadAllLines(Path.Combine(SettingsDir, "ZalnoRo.settings")).SingleOrDefault(l => l.StartsWith(key + "="))?.Substring(key.Length + 1);
+        internal string Setting(string key) => ValueIn(Path.Combine(SettingsDir, "ZalnoRo.settings"), key);
+
+        /// <summary>The value of the key=value line for key in the file, null when there is none.</summary>
+        internal static string ValueIn(string path, string key)
+            => File.ReadAllLines(path).SingleOrDefault(l => l.StartsWith(key + "="))?.Substring(key.Length + 1);
 
         internal string[] Opened => File.Exists(OpenerLog) ? File.ReadAllLines(OpenerLog) : new string[0];
 
@@ -84,8 +87,7 @@ namespace ZalnoRo.Tests
         internal int UploadCount => Directory.GetFiles(Store, "*.query").Length;
 
         /// <summary>The query values stored with an upload.</summary>
-        internal string Meta(string id, string key)
-            => File.ReadAllLines(Path.Combine(Store, id + ".query")).Single(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
+        internal string Meta(string id, string key) => RhinoHost.ValueIn(Path.Combine(Store, id + ".query"), key);
 
         public void Dispose()
         {
