@@ -62,7 +62,7 @@ namespace ZalnoRo
         {
             // The in-memory file gets the document's unit system and its whole layer table, so
             // baked objects can keep their layer indices.
-            var file = new File3dm();
+            using var file = new File3dm();
             file.Settings.ModelUnitSystem = doc.ModelUnitSystem;
 
             foreach (var lay in doc.Layers)
@@ -162,8 +162,10 @@ namespace ZalnoRo
 
             // The geometry is duplicated so transforming it never changes the document's object.
             var g = ro.Geometry.Duplicate();
+            // Geometry that cannot take the transform is left out rather than exported in the wrong
+            // place.
             if (!xform.IsIdentity)
-                try { g.Transform(xform); } catch { }
+                try { if (!g.Transform(xform)) return; } catch { return; }
 
             ObjectAttributes a;
             if (fromInstance)
@@ -185,9 +187,9 @@ namespace ZalnoRo
                     a.LayerIndex = inheritLayer;
             }
 
-            // The object is counted and its box added even when its geometry type is one the
-            // switch does not store.
-            _addBaked3dm(f, g, a);
+            // An object whose geometry type the file table cannot store is neither counted nor added to
+            // the box.
+            try { _addBaked3dm(f, g, a); } catch (NotSupportedException) { return; }
             try { bbox.Union(g.GetBoundingBox(true)); } catch { }
             n++;
         }
@@ -205,7 +207,13 @@ namespace ZalnoRo
                 case Surface s:     f.Objects.AddSurface(s, a);           break;
                 case Rhino.Geometry.Point p:       f.Objects.AddPoint(p.Location, a);    break;
                 case PointCloud pc: f.Objects.AddPointCloud(pc, a);       break;
-                default: break;
+                // The general Add takes SubD, hatches, text dots and linear and angular dimensions;
+                // it throws NotSupportedException for the annotation types handled here first.
+                case TextEntity t:  f.Objects.AddText(t.PlainText, t.Plane, t.TextHeight, t.Font.FaceName, t.IsAllBold(), t.IsAllItalic(), t.Justification, a); break;
+                case Leader l:      f.Objects.AddLeader(l.PlainText, l.Plane, l.Points2D, a); break;
+                case RadialDimension r:   f.Objects.AddRadialDimension(r, a);   break;
+                case OrdinateDimension o: f.Objects.AddOrdinateDimension(o, a); break;
+                default:            f.Objects.Add(g, a);                  break;
             }
         }
 

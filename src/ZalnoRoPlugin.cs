@@ -105,11 +105,11 @@ namespace ZalnoRo
 
         private static bool IsCommandRunning()
         {
-            // InCommand is looked up by reflection; if it is absent or not an int, no command is
-            // assumed to run.
-            var property = typeof(RhinoApp).GetProperty("InCommand");
-            return property != null
-                && property.GetValue(null) is int commandCount
+            // InCommand() is looked up by reflection; if it is absent or does not return an int, no
+            // command is assumed to run.
+            var method = typeof(RhinoApp).GetMethod("InCommand", Type.EmptyTypes);
+            return method != null
+                && method.Invoke(null, null) is int commandCount
                 && commandCount > 0;
         }
     }

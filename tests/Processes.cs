@@ -20,7 +20,8 @@ namespace ZalnoRo.Tests
         internal readonly string OpenerLog = Path.Combine(NewTempDir(), "xdg-open.log");
         internal string PlugIn = Path.Combine(Bin, "ZalnoRo.rhp");
 
-        /// <summary>Types the lines, waits idleSeconds, types Exit and returns all that was printed.</summary>
+        /// <summary>Types the lines, waits idleSeconds at each null line and at the end, types Exit and
+        /// returns all that was printed.</summary>
         internal string Run(string model, double idleSeconds, params string[] typed)
         {
             var start = StartInfo(Path.Combine(Bin, "RhinoCommon.exe"), "\"" + PlugIn + "\"" + (model == null ? "" : " \"" + model + "\""));
@@ -31,10 +32,12 @@ namespace ZalnoRo.Tests
             using var process = Process.Start(start);
             var errors = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEndAsync();
-            foreach (var line in typed)
-                process.StandardInput.WriteLine(line);
-            process.StandardInput.Flush();
-            Thread.Sleep(TimeSpan.FromSeconds(idleSeconds));
+            foreach (var line in typed.Append(null))
+            {
+                if (line != null) { process.StandardInput.WriteLine(line); continue; }
+                process.StandardInput.Flush();
+                Thread.Sleep(TimeSpan.FromSeconds(idleSeconds));
+            }
             process.StandardInput.WriteLine("Exit");
             process.StandardInput.Close();
             if (!process.WaitForExit(60000)) process.Kill();

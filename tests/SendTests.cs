@@ -24,7 +24,7 @@ namespace ZalnoRo.Tests
         {
             var output = Send(RhinoHost.Sample, "MidanixSendModel", "MidanixSendModel");
 
-            Assert.Contains("MIDANIX: Sende 3 sichtbare Objekte", output);
+            Assert.Contains("MIDANIX: Sende 7 sichtbare Objekte", output);
             var opened = host.Opened;
             Assert.Equal(4, opened.Length);
             var id = IdOf(opened[1]);
@@ -38,7 +38,7 @@ namespace ZalnoRo.Tests
             // Rhino3dm's File3dmObjectTable.CopyTo leaves nulls, so the table is walked by its enumerator.
             var objects = new List<File3dmObject>();
             foreach (var o in model.Objects) objects.Add(o);
-            Assert.Equal(new[] { "Blockteil", "Box", "Kurve" }, objects.Select(o => o.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Blockteil", "Box", "Hinweislinie", "Kurve", "Schraffur", "SubD", "Text" }, objects.Select(o => o.Name).OrderBy(n => n));
             var blockMember = objects.Single(o => o.Name == "Blockteil").Geometry.GetBoundingBox(true);
             Assert.Equal(100, blockMember.Min.X, 6);
             Assert.Equal(101, blockMember.Max.X, 6);

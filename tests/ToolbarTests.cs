@@ -49,6 +49,12 @@ namespace ZalnoRo.Tests
 
             output = host.Run(RhinoHost.Sample, 4);
             Assert.DoesNotContain("MidanixShowToolbar", output);
+
+            // While a command waits for input, the toolbar waits until it has ended.
+            host = new RhinoHost();
+            output = host.Run(RhinoHost.Sample, 4, "MidanixSettings", null, "http://127.0.0.1:5000");
+            Assert.Equal("http://127.0.0.1:5000", host.Setting("ServerUrl"));
+            Assert.Matches("MidanixSettings: Success\\s+Command: _MidanixShowToolbar", output);
         }
     }
 }

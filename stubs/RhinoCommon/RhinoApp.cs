@@ -21,8 +21,10 @@ namespace Rhino
 
         public static int ExeVersion => 7;
 
+        private static int commandsRunning;
+
         /// <summary>Number of commands running now; read by plug-ins to wait for an idle command line.</summary>
-        public static int InCommand { get; private set; }
+        public static int InCommand() => commandsRunning;
 
         public static event EventHandler Initialized;
         public static event EventHandler Idle;
@@ -109,7 +111,7 @@ namespace Rhino
                 WriteLine("Unknown command: " + name);
                 return null;
             }
-            InCommand++;
+            commandsRunning++;
             Result result;
             try { result = command.Run(RhinoDoc.ActiveDoc); }
             catch (Exception ex)
@@ -117,7 +119,7 @@ namespace Rhino
                 WriteLine(command.EnglishName + " failed: " + ex);
                 result = Result.Failure;
             }
-            finally { InCommand--; }
+            finally { commandsRunning--; }
             WriteLine(command.EnglishName + ": " + result);
             return command;
         }
