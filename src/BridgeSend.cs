@@ -39,7 +39,7 @@ namespace ZalnoRo
             var meta = new Dictionary<string, string> { ["host"] = "rhino", ["units"] = doc.ModelUnitSystem.ToString() };
             // Camera keys are only added when a viewport exists, so the receiver must accept
             // metadata without them.
-            var vp = view.ActiveViewport;                       // M-3: ActiveViewport kann null sein
+            var vp = view.ActiveViewport;                       // ActiveViewport kann null sein
             if (vp != null)
             {
                 meta["cam_loc"] = P(vp.CameraLocation);
@@ -57,7 +57,7 @@ namespace ZalnoRo
             return Result.Success;
         }
 
-        // M-8/#12: Modell als echte .3dm (Multimesh-fähig) statt STL
+        // Modell als echte .3dm (Multimesh-fähig) statt STL
         public static Result SendModel(RhinoDoc doc, bool newWindow)
         {
             // The in-memory file gets the document's unit system and its whole layer table, so
@@ -70,7 +70,7 @@ namespace ZalnoRo
 
             var bbox = BoundingBox.Empty;
             int n = 0;
-            // M-1: über alle sichtbaren TOP-Level-Objekte iterieren — Instanzen
+            // Über alle sichtbaren TOP-Level-Objekte iterieren — Instanzen
             // werden rekursiv in Welt-Koordinaten aufgelöst (transformiert + 
             // per-Komponenten-Layer-Auflösung entlang der Verschachtelung).
             foreach (var ro in doc.Objects)
@@ -107,7 +107,7 @@ namespace ZalnoRo
                 ["link_id"] = GetOrCreateLinkId(doc),
                 ["bbox_x"] = D(diag.X), ["bbox_y"] = D(diag.Y), ["bbox_z"] = D(diag.Z)
             };
-            var vp = doc.Views?.ActiveView?.ActiveViewport;    // M-3: null-sicher
+            var vp = doc.Views?.ActiveView?.ActiveViewport;    // null-sicher
             if (vp != null)
             {
                 meta["cam_loc"] = P(vp.CameraLocation);
@@ -128,7 +128,7 @@ namespace ZalnoRo
             return Result.Success;
         }
 
-        // M-1: Blatt rekursiv in Welt-Koordinaten aufloesen.
+        // Blatt rekursiv in Welt-Koordinaten aufloesen.
         //  - Instanzen werden MIT ihrer InstanceXform transformiert.
         //  - Pro-Komponenten-Layer: ByObject und ByParent auf Pfad-Ebene aufgeloest.
         private static void BakeObject(RhinoDoc doc, File3dm f, RhinoObject ro, Transform xform,
@@ -181,7 +181,7 @@ namespace ZalnoRo
             else
             {
                 a = ro.Attributes.Duplicate();
-                // M-1: ByParent/ByLayer objects (layer index 0 or negative) are resolved
+                // ByParent/ByLayer objects (layer index 0 or negative) are resolved
                 // explicitly to the parent layer.
                 if (a.LayerIndex <= 0)
                     a.LayerIndex = inheritLayer;
@@ -194,7 +194,7 @@ namespace ZalnoRo
             n++;
         }
 
-        // M-8/#12: nativ addGeometry (kein STL-Weg)
+        // Nativ addGeometry (kein STL-Weg)
         private static void _addBaked3dm(File3dm f, GeometryBase g, ObjectAttributes a)
         {
             // Order matters: a Brep or Extrusion must match before the general Surface case.

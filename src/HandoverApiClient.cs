@@ -5,7 +5,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using System.Text;          // H-5
+using System.Text;
 using Rhino;
 
 namespace ZalnoRo
@@ -16,7 +16,7 @@ namespace ZalnoRo
         /// One shared client for the plugin's lifetime; the long timeout allows large model
         /// uploads.
         /// </summary>
-        private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) }; // M-9
+        private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
 
         // POST raw bytes. Liefert handover_id oder null.
         public static string Ingest(string serverUrl, string mode, byte[] data, string filename,
@@ -56,12 +56,12 @@ namespace ZalnoRo
         }
 
         // Zustellung am SELBEN Fenster: "Senden" = offenen Canvas laden.
-        // H-5: Erst der web+midanix://-Protokoll-Handler (Desktop-App). Fehlt er:
+        // Erst der web+midanix://-Protokoll-Handler (Desktop-App). Fehlt er:
         // `canvas?handover=`-Tab im Default-Browser oeffnen.
         public static void SendToApp(string serverUrl, string handoverId)
         {
             var baseUrl = serverUrl.TrimEnd('/');
-            var tabUrl = baseUrl + "/canvas?handover=" + Uri.EscapeDataString(handoverId);   // H-5
+            var tabUrl = baseUrl + "/canvas?handover=" + Uri.EscapeDataString(handoverId);
 
             // The id is escaped in both the app protocol URL and the browser URL.
             var proto = "web+midanix://h/" + Uri.EscapeDataString(handoverId);
