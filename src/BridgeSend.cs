@@ -42,9 +42,9 @@ namespace ZalnoRo
             var vp = view.ActiveViewport;                       // ActiveViewport kann null sein
             if (vp != null)
             {
-                meta["cam_loc"] = P(vp.CameraLocation);
-                meta["cam_tgt"] = P(vp.CameraTarget);
-                meta["lens_mm"] = D(vp.Camera35mmLensLength);
+                meta["cam_loc"] = FormatPoint(vp.CameraLocation);
+                meta["cam_tgt"] = FormatPoint(vp.CameraTarget);
+                meta["lens_mm"] = FormatNumber(vp.Camera35mmLensLength);
             }
 
             var server = BridgeSettings.ServerUrl;
@@ -105,14 +105,14 @@ namespace ZalnoRo
                 ["host"] = "rhino",
                 ["units"] = doc.ModelUnitSystem.ToString(),
                 ["link_id"] = GetOrCreateLinkId(doc),
-                ["bbox_x"] = D(diag.X), ["bbox_y"] = D(diag.Y), ["bbox_z"] = D(diag.Z)
+                ["bbox_x"] = FormatNumber(diag.X), ["bbox_y"] = FormatNumber(diag.Y), ["bbox_z"] = FormatNumber(diag.Z)
             };
             var vp = doc.Views?.ActiveView?.ActiveViewport;    // null-sicher
             if (vp != null)
             {
-                meta["cam_loc"] = P(vp.CameraLocation);
-                meta["cam_tgt"] = P(vp.CameraTarget);
-                meta["lens_mm"] = D(vp.Camera35mmLensLength);
+                meta["cam_loc"] = FormatPoint(vp.CameraLocation);
+                meta["cam_tgt"] = FormatPoint(vp.CameraTarget);
+                meta["lens_mm"] = FormatNumber(vp.Camera35mmLensLength);
             }
 
             // The name falls back to RhinoModell and gets a local timestamp, e.g.
@@ -189,13 +189,13 @@ namespace ZalnoRo
 
             // An object whose geometry type the file table cannot store is neither counted nor added to
             // the box.
-            try { _addBaked3dm(f, g, a); } catch (NotSupportedException) { return; }
+            try { AddBakedGeometry(f, g, a); } catch (NotSupportedException) { return; }
             try { bbox.Union(g.GetBoundingBox(true)); } catch { }
             n++;
         }
 
         // Nativ addGeometry (kein STL-Weg)
-        private static void _addBaked3dm(File3dm f, GeometryBase g, ObjectAttributes a)
+        private static void AddBakedGeometry(File3dm f, GeometryBase g, ObjectAttributes a)
         {
             // Order matters: a Brep or Extrusion must match before the general Surface case.
             switch (g)
@@ -277,7 +277,7 @@ namespace ZalnoRo
         }
 
         // Invariant-Formatierung: Parse-Seite (meta + app) ist Invariant-angewiesen.
-        private static string D(double d) => d.ToString(CultureInfo.InvariantCulture);
-        private static string P(Point3d p) => D(p.X) + "," + D(p.Y) + "," + D(p.Z);
+        private static string FormatNumber(double d) => d.ToString(CultureInfo.InvariantCulture);
+        private static string FormatPoint(Point3d p) => FormatNumber(p.X) + "," + FormatNumber(p.Y) + "," + FormatNumber(p.Z);
     }
 }
