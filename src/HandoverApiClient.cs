@@ -26,7 +26,7 @@ namespace ZalnoRo
             // null.
             try
             {
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.Append(serverUrl.TrimEnd('/'))
                   .Append("/api/rhino/ingest?mode=").Append(Uri.EscapeDataString(mode))
                   .Append("&filename=").Append(Uri.EscapeDataString(filename ?? string.Empty));
